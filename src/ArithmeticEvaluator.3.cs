@@ -1,0 +1,938 @@
+using System;
+
+public partial class ArithmeticEvaluator
+{
+	private sealed partial class DoubleValue : Frame
+	{
+		/// <summary>
+		/// Every integral target uses a checked cast, so a double out of range, or NaN, throws
+		/// OverflowException instead of wrapping. Fractions are truncated toward zero, so 3.9
+		/// becomes 3. Types with no case, such as Single or Decimal, throw ArgumentException.
+		/// </summary>
+		public override object ConvertTo(Type type, bool isUnsigned)
+		{
+			if (type == typeof(IntPtr))
+			{
+				// The checked long cast throws for an out-of-range double. On a 32-bit process the
+				// IntPtr constructor also throws OverflowException if the long does not fit in 32
+				// bits.
+				return new IntPtr(checked((long)doubleValue));
+			}
+			if (type == typeof(UIntPtr))
+			{
+				return new UIntPtr(checked((ulong)doubleValue));
+			}
+			switch (Type.GetTypeCode(type))
+			{
+				case TypeCode.SByte:
+					if (isUnsigned)
+					{
+						// With isUnsigned, the double is first truncated to uint and only then
+						// range-checked as sbyte, so a value above 127 throws OverflowException. A
+						// negative double fails already at the uint step, e.g. -1.0 throws instead
+						// of yielding -1.
+						return checked((sbyte)(uint)doubleValue);
+					}
+					return checked((sbyte)doubleValue);
+				case TypeCode.Byte:
+					return checked((byte)doubleValue);
+				case TypeCode.Int16:
+					if (isUnsigned)
+					{
+						// Same two-step check as the sbyte case: the double must fit uint and then
+						// short. 40000.0 passes the uint step but overflows short and throws.
+						return checked((short)(uint)doubleValue);
+					}
+					return checked((short)doubleValue);
+				case TypeCode.UInt16:
+					return checked((ushort)doubleValue);
+				case TypeCode.Int32:
+					return checked((int)doubleValue);
+				case TypeCode.UInt32:
+					return checked((uint)doubleValue);
+				case TypeCode.Int64:
+					return checked((long)doubleValue);
+				case TypeCode.UInt64:
+					return checked((ulong)doubleValue);
+				case TypeCode.Double:
+					return doubleValue;
+				default:
+					throw new ArgumentException();
+			}
+		}
+	}
+
+	private sealed partial class StringValue : Frame
+	{
+		private string stringValue;
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(string);
+		}
+
+		/// <summary>
+		/// Strings report TypeCode.Object rather than TypeCode.String, so code that dispatches on
+		/// the type code does not treat them as numeric or text primitives.
+		/// </summary>
+		public override TypeCode GetTypeCode()
+		{
+			return TypeCode.Object;
+		}
+
+		public override Operand Clone()
+		{
+			return new StringValue(stringValue);
+		}
+
+		public override object GetValue()
+		{
+			return stringValue;
+		}
+
+		public override void SetValue(object e)
+		{
+			// Convert.ToString is used so that any value, not only a string, can be stored in its
+			// text form. null stays null, so HasValue can tell an unset string from an empty one.
+			stringValue = ((e == null) ? null : Convert.ToString(e));
+		}
+
+		public override bool HasValue()
+		{
+			return stringValue != null;
+		}
+
+		public override string ToString()
+		{
+			return stringValue;
+		}
+	}
+
+	private sealed partial class Int16Holder : Operand
+	{
+		private short int16Value;
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(short);
+		}
+
+		public override Operand Clone()
+		{
+			return new Int16Holder(int16Value);
+		}
+
+		public override object GetValue()
+		{
+			return int16Value;
+		}
+
+		public override void SetValue(object e)
+		{
+			int16Value = Convert.ToInt16(e);
+		}
+
+		public override Frame ToIntegerValue()
+		{
+			// Arithmetic on narrow integers is promoted to int, in the same way C# promotes short
+			// operands.
+			return new Int32Value(ToInt325());
+		}
+
+		/// <summary>
+		/// The narrowing casts in these holders run unchecked unless the project enables overflow
+		/// checking, so by default they wrap. For example, 300 becomes 44 as a sbyte.
+		/// </summary>
+		public override sbyte ToSByte()
+		{
+			return (sbyte)int16Value;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)int16Value;
+		}
+
+		public override short ToInt16()
+		{
+			return int16Value;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)int16Value;
+		}
+
+		public override int ToInt325()
+		{
+			return int16Value;
+		}
+
+		/// <summary>
+		/// A negative short sign-extends, so -1 becomes 4294967295.
+		/// </summary>
+		public override uint ToUInt32()
+		{
+			return (uint)int16Value;
+		}
+	}
+
+	private sealed class UInt16Holder : Operand
+	{
+		private ushort uint16Value;
+
+		public UInt16Holder(ushort e)
+		{
+			uint16Value = e;
+		}
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(ushort);
+		}
+
+		public override Operand Clone()
+		{
+			return new UInt16Holder(uint16Value);
+		}
+
+		public override object GetValue()
+		{
+			return uint16Value;
+		}
+
+		public override void SetValue(object e)
+		{
+			uint16Value = Convert.ToUInt16(e);
+		}
+
+		public override Frame ToIntegerValue()
+		{
+			return new Int32Value(ToInt326());
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)uint16Value;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)uint16Value;
+		}
+
+		public override short ToInt16()
+		{
+			return (short)uint16Value;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return uint16Value;
+		}
+
+		public override int ToInt326()
+		{
+			return uint16Value;
+		}
+
+		public override uint ToUInt32()
+		{
+			return uint16Value;
+		}
+	}
+
+	private sealed class BoolValue : Operand
+	{
+		private bool booleanValue;
+
+		public BoolValue(bool e)
+		{
+			booleanValue = e;
+		}
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(bool);
+		}
+
+		public override Operand Clone()
+		{
+			return new BoolValue(booleanValue);
+		}
+
+		public override object GetValue()
+		{
+			return booleanValue;
+		}
+
+		public override void SetValue(object e)
+		{
+			booleanValue = Convert.ToBoolean(e);
+		}
+
+		public override Frame ToIntegerValue()
+		{
+			return new Int32Value(ToInt327());
+		}
+
+		public override int ToInt327()
+		{
+			// true maps to 1 and false to 0 when a bool takes part in integer arithmetic.
+			return booleanValue ? 1 : 0;
+		}
+	}
+
+	private sealed partial class CharHolder : Operand
+	{
+		private char charValue;
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(char);
+		}
+
+		public override Operand Clone()
+		{
+			return new CharHolder(charValue);
+		}
+
+		public override object GetValue()
+		{
+			return charValue;
+		}
+
+		public override void SetValue(object e)
+		{
+			charValue = Convert.ToChar(e);
+		}
+
+		public override Frame ToIntegerValue()
+		{
+			return new Int32Value(ToInt328());
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)charValue;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)charValue;
+		}
+
+		public override short ToInt16()
+		{
+			return (short)charValue;
+		}
+
+		/// <summary>
+		/// char widens to ushort without a cast because both are 16-bit unsigned.
+		/// </summary>
+		public override ushort ToUInt16()
+		{
+			return charValue;
+		}
+
+		public override int ToInt328()
+		{
+			return charValue;
+		}
+
+		public override uint ToUInt32()
+		{
+			return charValue;
+		}
+	}
+
+	private sealed class ByteHolder : Operand
+	{
+		private byte byteValue;
+
+		public ByteHolder(byte e)
+		{
+			byteValue = e;
+		}
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(byte);
+		}
+
+		public override Operand Clone()
+		{
+			return new ByteHolder(byteValue);
+		}
+
+		public override object GetValue()
+		{
+			return byteValue;
+		}
+
+		public override void SetValue(object e)
+		{
+			byteValue = Convert.ToByte(e);
+		}
+
+		public override Frame ToIntegerValue()
+		{
+			return new Int32Value(ToInt329());
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)byteValue;
+		}
+
+		public override byte ToByte()
+		{
+			return byteValue;
+		}
+
+		public override short ToInt16()
+		{
+			return byteValue;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return byteValue;
+		}
+
+		public override int ToInt329()
+		{
+			return byteValue;
+		}
+
+		public override uint ToUInt32()
+		{
+			return byteValue;
+		}
+	}
+
+	private sealed partial class SByteHolder : Operand
+	{
+		private sbyte sbyteValue;
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(sbyte);
+		}
+
+		public override Operand Clone()
+		{
+			return new SByteHolder(sbyteValue);
+		}
+
+		public override object GetValue()
+		{
+			return sbyteValue;
+		}
+
+		public override void SetValue(object e)
+		{
+			sbyteValue = Convert.ToSByte(e);
+		}
+
+		public override Frame ToIntegerValue()
+		{
+			return new Int32Value(ToInt3210());
+		}
+
+		public override sbyte ToSByte()
+		{
+			return sbyteValue;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)sbyteValue;
+		}
+
+		public override short ToInt16()
+		{
+			return sbyteValue;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)sbyteValue;
+		}
+
+		public override int ToInt3210()
+		{
+			return sbyteValue;
+		}
+
+		public override uint ToUInt32()
+		{
+			return (uint)sbyteValue;
+		}
+	}
+
+	private sealed partial class UInt32Holder : Operand
+	{
+		private uint uint32Value;
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(uint);
+		}
+
+		public override Operand Clone()
+		{
+			return new UInt32Holder(uint32Value);
+		}
+
+		public override object GetValue()
+		{
+			return uint32Value;
+		}
+
+		public override void SetValue(object e)
+		{
+			uint32Value = Convert.ToUInt32(e);
+		}
+
+		public override Frame ToIntegerValue()
+		{
+			// Values above int.MaxValue wrap to negative under unchecked conversion. For example,
+			// 4294967295 becomes -1.
+			return new Int32Value(ToInt3211());
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)uint32Value;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)uint32Value;
+		}
+
+		public override short ToInt16()
+		{
+			return (short)uint32Value;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)uint32Value;
+		}
+
+		public override int ToInt3211()
+		{
+			return (int)uint32Value;
+		}
+
+		public override uint ToUInt32()
+		{
+			return uint32Value;
+		}
+	}
+
+	private sealed class UInt64Value : Operand
+	{
+		private ulong uint64Value;
+
+		public UInt64Value(ulong e)
+		{
+			uint64Value = e;
+		}
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(ulong);
+		}
+
+		public override Operand Clone()
+		{
+			return new UInt64Value(uint64Value);
+		}
+
+		public override object GetValue()
+		{
+			return uint64Value;
+		}
+
+		public override void SetValue(object e)
+		{
+			uint64Value = Convert.ToUInt64(e);
+		}
+
+		public override Frame ToIntegerValue()
+		{
+			// ulong is promoted to a 64-bit signed holder, so values above long.MaxValue wrap to
+			// negative under unchecked conversion.
+			return new Int64Value(ToInt645());
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)uint64Value;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)uint64Value;
+		}
+
+		public override short ToInt16()
+		{
+			return (short)uint64Value;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)uint64Value;
+		}
+
+		public override int ToInt3212()
+		{
+			return (int)uint64Value;
+		}
+
+		public override uint ToUInt32()
+		{
+			return (uint)uint64Value;
+		}
+
+		public override long ToInt645()
+		{
+			return (long)uint64Value;
+		}
+
+		public override ulong ToUInt64()
+		{
+			return uint64Value;
+		}
+	}
+
+	private sealed class ExceptionFrame : Frame
+	{
+		private object objectValue;
+
+		public ExceptionFrame(object e)
+		{
+			objectValue = e;
+		}
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(object);
+		}
+
+		public override TypeCode GetTypeCode()
+		{
+			return TypeCode.Object;
+		}
+
+		/// <summary>
+		/// Clone copies the reference, so the copy and the original share one object and mutations
+		/// through either are visible to both.
+		/// </summary>
+		public override Operand Clone()
+		{
+			return new ExceptionFrame(objectValue);
+		}
+
+		public override object GetValue()
+		{
+			return objectValue;
+		}
+
+		public override void SetValue(object e)
+		{
+			objectValue = e;
+		}
+
+		public override bool HasValue()
+		{
+			return objectValue != null;
+		}
+	}
+
+	private sealed partial class PointerValue : Frame
+	{
+		private object wrappedValue;
+
+		private Type storedType;
+
+		private Operand innerValue;
+
+		private static unsafe Operand FromObject(object e)
+		{
+			IntPtr pointer;
+			if (e != null)
+			{
+				// Pointer.Unbox only accepts a boxed System.Reflection.Pointer. A null value maps
+				// to IntPtr.Zero, so a null pointer converts to 0.
+				pointer = new IntPtr(System.Reflection.Pointer.Unbox(e));
+			}
+			else
+			{
+				pointer = IntPtr.Zero;
+			}
+			// The address is held in an integer of the process pointer width, which matches the
+			// type code GetTypeCode reports.
+			if (IntPtr.Size == 4)
+			{
+				return new Int32Value(pointer.ToInt32());
+			}
+			return new Int64Value(pointer.ToInt64());
+		}
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(object);
+		}
+
+		public Type GetStoredType()
+		{
+			return storedType;
+		}
+
+		/// <summary>
+		/// A pointer reports an unsigned type code of pointer width, while GetUnderlyingType
+		/// reports object. Code that dispatches on the type code therefore treats it as an unsigned
+		/// integer.
+		/// </summary>
+		public override TypeCode GetTypeCode()
+		{
+			if (IntPtr.Size != 4)
+			{
+				return TypeCode.UInt64;
+			}
+			return TypeCode.UInt32;
+		}
+
+		public override Operand Clone()
+		{
+			return new PointerValue(wrappedValue, storedType);
+		}
+
+		public override object GetValue()
+		{
+			return wrappedValue;
+		}
+
+		/// <summary>
+		/// The raw boxed pointer and its integer view are both updated here, so the two always
+		/// describe the same address. All ToXxx and ConvertTo calls below read innerValue, which is
+		/// only set by this method.
+		/// </summary>
+		public override void SetValue(object e)
+		{
+			wrappedValue = e;
+			innerValue = FromObject(e);
+		}
+
+		public override bool HasValue()
+		{
+			return wrappedValue != null;
+		}
+
+		public override sbyte ToSByte()
+		{
+			return innerValue.ToSByte();
+		}
+
+		public override short ToInt16()
+		{
+			return innerValue.ToInt16();
+		}
+
+		public override int ToInt3213()
+		{
+			return innerValue.ToInt32();
+		}
+
+		public override long ToInt646()
+		{
+			return innerValue.ToInt64();
+		}
+
+		public override byte ToByte()
+		{
+			return innerValue.ToByte();
+		}
+
+		public override ushort ToUInt16()
+		{
+			return innerValue.ToUInt16();
+		}
+
+		public override uint ToUInt32()
+		{
+			return innerValue.ToUInt32();
+		}
+
+		public override ulong ToUInt64()
+		{
+			return innerValue.ToUInt64();
+		}
+
+		public override float ToSingle()
+		{
+			return innerValue.ToSingle();
+		}
+
+		public override double ToDouble()
+		{
+			return innerValue.ToDouble();
+		}
+
+		public override IntPtr ToIntPtr()
+		{
+			return innerValue.ToIntPtr();
+		}
+
+		public override UIntPtr ToUIntPtr()
+		{
+			return innerValue.ToUIntPtr();
+		}
+
+		/// <summary>
+		/// Conversion is delegated to the integer view, so the overflow rules of the Int32Value or
+		/// Int64Value holder apply, not those of the pointer.
+		/// </summary>
+		public override object ConvertTo(Type e, bool i)
+		{
+			return innerValue.ChangeType(e, i);
+		}
+	}
+
+	private sealed partial class StructValue : Frame
+	{
+		private object wrappedObject;
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(ValueType);
+		}
+
+		public override Operand Clone()
+		{
+			return new StructValue(wrappedObject);
+		}
+
+		public override object GetValue()
+		{
+			return wrappedObject;
+		}
+
+		public override void SetValue(object e)
+		{
+			// Only boxed value types or null are accepted. Storing a reference type throws
+			// ArgumentException.
+			if (e != null && !(e is ValueType))
+			{
+				throw new ArgumentException();
+			}
+			wrappedObject = e;
+		}
+	}
+
+	private sealed class ArrayHolder : Frame
+	{
+		private Array arrayValue;
+
+		public ArrayHolder(Array e)
+		{
+			arrayValue = e;
+		}
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(Array);
+		}
+
+		public override Operand Clone()
+		{
+			// The clone shares the same array instance, so element writes through one holder show
+			// up in the other.
+			return new ArrayHolder(arrayValue);
+		}
+
+		public override object GetValue()
+		{
+			return arrayValue;
+		}
+
+		public override void SetValue(object e)
+		{
+			// The cast throws InvalidCastException for a non-array value. null is allowed and
+			// makes HasValue false.
+			arrayValue = (Array)e;
+		}
+
+		public override bool HasValue()
+		{
+			return arrayValue != null;
+		}
+	}
+
+	/// <summary>
+	/// Subclasses report themselves as convertible regardless of what they wrap.
+	/// </summary>
+	private abstract class AssignableBase : Frame
+	{
+		public override bool IsConvertible()
+		{
+			return true;
+		}
+	}
+
+	private sealed partial class BoxedWrapper : AssignableBase
+	{
+		private Operand innerValue;
+
+		public override Type GetUnderlyingType()
+		{
+			return innerValue.GetUnderlyingType();
+		}
+
+		public override Operand Clone()
+		{
+			// The clone wraps the same inner operand, so SetValue on the clone also changes the
+			// original.
+			return new BoxedWrapper(innerValue);
+		}
+
+		public override object GetValue()
+		{
+			return innerValue.GetValue();
+		}
+
+		public override void SetValue(object e)
+		{
+			innerValue.SetValue(e);
+		}
+
+		public override bool HasValue()
+		{
+			// This tests the inner operand, not its value. A wrapper around an operand holding
+			// null still reports true.
+			return innerValue != null;
+		}
+	}
+
+	private sealed partial class ChainAccessor : AssignableBase
+	{
+		private Operand first;
+
+		private Operand second;
+
+		public override Type GetUnderlyingType()
+		{
+			return first.GetUnderlyingType();
+		}
+
+		public override Operand Clone()
+		{
+			return new ChainAccessor(first, second);
+		}
+	}
+}
