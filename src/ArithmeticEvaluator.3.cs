@@ -9,7 +9,7 @@ public partial class ArithmeticEvaluator
 		/// OverflowException instead of wrapping. Fractions are truncated toward zero, so 3.9
 		/// becomes 3. Types with no case, such as Single or Decimal, throw ArgumentException.
 		/// </summary>
-		public override object ConvertTo(Type type, bool isUnsigned)
+		public override object ChangeType(Type type, bool isUnsigned)
 		{
 			if (type == typeof(IntPtr))
 			{
@@ -136,7 +136,7 @@ public partial class ArithmeticEvaluator
 		{
 			// Arithmetic on narrow integers is promoted to int, in the same way C# promotes short
 			// operands.
-			return new Int32Value(ToInt325());
+			return new Int32Value(ToInt32());
 		}
 
 		/// <summary>
@@ -163,7 +163,7 @@ public partial class ArithmeticEvaluator
 			return (ushort)int16Value;
 		}
 
-		public override int ToInt325()
+		public override int ToInt32()
 		{
 			return int16Value;
 		}
@@ -208,7 +208,7 @@ public partial class ArithmeticEvaluator
 
 		public override Frame ToIntegerValue()
 		{
-			return new Int32Value(ToInt326());
+			return new Int32Value(ToInt32());
 		}
 
 		public override sbyte ToSByte()
@@ -231,7 +231,7 @@ public partial class ArithmeticEvaluator
 			return uint16Value;
 		}
 
-		public override int ToInt326()
+		public override int ToInt32()
 		{
 			return uint16Value;
 		}
@@ -273,10 +273,10 @@ public partial class ArithmeticEvaluator
 
 		public override Frame ToIntegerValue()
 		{
-			return new Int32Value(ToInt327());
+			return new Int32Value(ToInt32());
 		}
 
-		public override int ToInt327()
+		public override int ToInt32()
 		{
 			// true maps to 1 and false to 0 when a bool takes part in integer arithmetic.
 			return booleanValue ? 1 : 0;
@@ -309,7 +309,7 @@ public partial class ArithmeticEvaluator
 
 		public override Frame ToIntegerValue()
 		{
-			return new Int32Value(ToInt328());
+			return new Int32Value(ToInt32());
 		}
 
 		public override sbyte ToSByte()
@@ -335,7 +335,7 @@ public partial class ArithmeticEvaluator
 			return charValue;
 		}
 
-		public override int ToInt328()
+		public override int ToInt32()
 		{
 			return charValue;
 		}
@@ -377,7 +377,7 @@ public partial class ArithmeticEvaluator
 
 		public override Frame ToIntegerValue()
 		{
-			return new Int32Value(ToInt329());
+			return new Int32Value(ToInt32());
 		}
 
 		public override sbyte ToSByte()
@@ -400,7 +400,7 @@ public partial class ArithmeticEvaluator
 			return byteValue;
 		}
 
-		public override int ToInt329()
+		public override int ToInt32()
 		{
 			return byteValue;
 		}
@@ -437,7 +437,7 @@ public partial class ArithmeticEvaluator
 
 		public override Frame ToIntegerValue()
 		{
-			return new Int32Value(ToInt3210());
+			return new Int32Value(ToInt32());
 		}
 
 		public override sbyte ToSByte()
@@ -460,7 +460,7 @@ public partial class ArithmeticEvaluator
 			return (ushort)sbyteValue;
 		}
 
-		public override int ToInt3210()
+		public override int ToInt32()
 		{
 			return sbyteValue;
 		}
@@ -499,7 +499,7 @@ public partial class ArithmeticEvaluator
 		{
 			// Values above int.MaxValue wrap to negative under unchecked conversion. For example,
 			// 4294967295 becomes -1.
-			return new Int32Value(ToInt3211());
+			return new Int32Value(ToInt32());
 		}
 
 		public override sbyte ToSByte()
@@ -522,7 +522,7 @@ public partial class ArithmeticEvaluator
 			return (ushort)uint32Value;
 		}
 
-		public override int ToInt3211()
+		public override int ToInt32()
 		{
 			return (int)uint32Value;
 		}
@@ -566,7 +566,7 @@ public partial class ArithmeticEvaluator
 		{
 			// ulong is promoted to a 64-bit signed holder, so values above long.MaxValue wrap to
 			// negative under unchecked conversion.
-			return new Int64Value(ToInt645());
+			return new Int64Value(ToInt64());
 		}
 
 		public override sbyte ToSByte()
@@ -589,7 +589,7 @@ public partial class ArithmeticEvaluator
 			return (ushort)uint64Value;
 		}
 
-		public override int ToInt3212()
+		public override int ToInt32()
 		{
 			return (int)uint64Value;
 		}
@@ -599,7 +599,7 @@ public partial class ArithmeticEvaluator
 			return (uint)uint64Value;
 		}
 
-		public override long ToInt645()
+		public override long ToInt64()
 		{
 			return (long)uint64Value;
 		}
@@ -720,7 +720,7 @@ public partial class ArithmeticEvaluator
 
 		/// <summary>
 		/// The raw boxed pointer and its integer view are both updated here, so the two always
-		/// describe the same address. All ToXxx and ConvertTo calls below read innerValue, which is
+		/// describe the same address. All ToXxx and ChangeType calls below read innerValue, which is
 		/// only set by this method.
 		/// </summary>
 		public override void SetValue(object e)
@@ -744,12 +744,12 @@ public partial class ArithmeticEvaluator
 			return innerValue.ToInt16();
 		}
 
-		public override int ToInt3213()
+		public override int ToInt32()
 		{
 			return innerValue.ToInt32();
 		}
 
-		public override long ToInt646()
+		public override long ToInt64()
 		{
 			return innerValue.ToInt64();
 		}
@@ -798,7 +798,7 @@ public partial class ArithmeticEvaluator
 		/// Conversion is delegated to the integer view, so the overflow rules of the Int32Value or
 		/// Int64Value holder apply, not those of the pointer.
 		/// </summary>
-		public override object ConvertTo(Type e, bool i)
+		public override object ChangeType(Type e, bool i)
 		{
 			return innerValue.ChangeType(e, i);
 		}

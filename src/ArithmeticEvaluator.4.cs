@@ -93,7 +93,7 @@ public partial class ArithmeticEvaluator
 
 		private object target;
 
-		public override Type GetValueType()
+		public override Type GetUnderlyingType()
 		{
 			return field.FieldType;
 		}
@@ -120,7 +120,7 @@ public partial class ArithmeticEvaluator
 
 		private int index;
 
-		public override Type GetValueType()
+		public override Type GetUnderlyingType()
 		{
 			return array.GetType().GetElementType();
 		}
@@ -150,7 +150,7 @@ public partial class ArithmeticEvaluator
 			method = value;
 		}
 
-		public override Type GetValueType()
+		public override Type GetUnderlyingType()
 		{
 			return typeof(MethodBase);
 		}
@@ -212,7 +212,7 @@ public partial class ArithmeticEvaluator
 			inner = WrapIntPtr(pointer);
 		}
 
-		public override Type GetValueType()
+		public override Type GetUnderlyingType()
 		{
 			return typeof(IntPtr);
 		}
@@ -255,14 +255,14 @@ public partial class ArithmeticEvaluator
 			return inner.ToInt16();
 		}
 
-		public override int ToInt3214()
+		public override int ToInt32()
 		{
-			return inner.ToInt3214();
+			return inner.ToInt32();
 		}
 
-		public override long ToInt647()
+		public override long ToInt64()
 		{
-			return inner.ToInt647();
+			return inner.ToInt64();
 		}
 
 		public override byte ToByte()
@@ -329,7 +329,7 @@ public partial class ArithmeticEvaluator
 			return new Int64Value((long)value.ToUInt64());
 		}
 
-		public override Type GetValueType()
+		public override Type GetUnderlyingType()
 		{
 			return typeof(UIntPtr);
 		}
@@ -370,14 +370,14 @@ public partial class ArithmeticEvaluator
 			return inner.ToInt16();
 		}
 
-		public override int ToInt3215()
+		public override int ToInt32()
 		{
-			return inner.ToInt3215();
+			return inner.ToInt32();
 		}
 
-		public override long ToInt648()
+		public override long ToInt64()
 		{
-			return inner.ToInt648();
+			return inner.ToInt64();
 		}
 
 		public override byte ToByte()
@@ -463,7 +463,7 @@ public partial class ArithmeticEvaluator
 			return inner.Unwrap();
 		}
 
-		public override Type GetValueType()
+		public override Type GetUnderlyingType()
 		{
 			return enumValue.GetType();
 		}
@@ -515,9 +515,9 @@ public partial class ArithmeticEvaluator
 			return inner.ToUInt16();
 		}
 
-		public override int ToInt3216()
+		public override int ToInt32()
 		{
-			return inner.ToInt3216();
+			return inner.ToInt32();
 		}
 
 		public override uint ToUInt32()
@@ -525,9 +525,9 @@ public partial class ArithmeticEvaluator
 			return inner.ToUInt32();
 		}
 
-		public override long ToInt649()
+		public override long ToInt64()
 		{
-			return inner.ToInt649();
+			return inner.ToInt64();
 		}
 
 		public override ulong ToUInt64()
@@ -552,11 +552,11 @@ public partial class ArithmeticEvaluator
 			// processes never pass a 64-bit value to the IntPtr constructor.
 			if (IntPtr.Size != 4)
 			{
-				num = ToInt649();
+				num = ToInt64();
 			}
 			else
 			{
-				num = ToInt3216();
+				num = ToInt32();
 			}
 			return new IntPtr(num);
 		}
@@ -589,7 +589,7 @@ public partial class ArithmeticEvaluator
 
 		private Type pointeeType;
 
-		public override Type GetValueType()
+		public override Type GetUnderlyingType()
 		{
 			return typeof(Pointer);
 		}
@@ -691,12 +691,12 @@ public partial class ArithmeticEvaluator
 			return Marshal.ReadInt16(address);
 		}
 
-		public override int ToInt3217()
+		public override int ToInt32()
 		{
 			return Marshal.ReadInt32(address);
 		}
 
-		public override long ToInt6410()
+		public override long ToInt64()
 		{
 			return Marshal.ReadInt64(address);
 		}
