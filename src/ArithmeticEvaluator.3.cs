@@ -2,8 +2,221 @@ using System;
 
 public partial class ArithmeticEvaluator
 {
+	/// <summary>
+	/// The base of every operand. The To... members convert the held value, checked unless a kind
+	/// overrides them, and ToIntegerValue gives the value as the evaluation stack holds it.
+	/// </summary>
+	private abstract class Operand
+	{
+		public abstract Type GetUnderlyingType();
+
+		public virtual TypeCode GetTypeCode()
+		{
+			return Type.GetTypeCode(GetUnderlyingType());
+		}
+
+		public abstract Operand Clone();
+
+		public abstract object GetValue();
+
+		public abstract void SetValue(object e);
+
+		public virtual bool HasValue()
+		{
+			return true;
+		}
+
+		public virtual bool IsConvertible()
+		{
+			return false;
+		}
+
+		public virtual Operand Unwrap()
+		{
+			return this;
+		}
+
+		/// <summary>
+		/// The operand read as unsigned, for the .un instructions; only signed integers change.
+		/// </summary>
+		public virtual Operand ToUnsigned()
+		{
+			return this;
+		}
+
+		public abstract Frame ToIntegerValue();
+
+		public virtual sbyte ToSByte()
+		{
+			return Convert.ToSByte(GetValue());
+		}
+
+		public virtual byte ToByte()
+		{
+			return Convert.ToByte(GetValue());
+		}
+
+		public virtual short ToInt16()
+		{
+			return Convert.ToInt16(GetValue());
+		}
+
+		public virtual ushort ToUInt16()
+		{
+			return Convert.ToUInt16(GetValue());
+		}
+
+		public virtual char ToChar()
+		{
+			return Convert.ToChar(GetValue());
+		}
+
+		public virtual int ToInt32()
+		{
+			return Convert.ToInt32(GetValue());
+		}
+
+		public virtual uint ToUInt32()
+		{
+			return Convert.ToUInt32(GetValue());
+		}
+
+		public virtual long ToInt64()
+		{
+			return Convert.ToInt64(GetValue());
+		}
+
+		public virtual ulong ToUInt64()
+		{
+			return Convert.ToUInt64(GetValue());
+		}
+
+		public virtual float ToSingle()
+		{
+			return Convert.ToSingle(GetValue());
+		}
+
+		public virtual double ToDouble()
+		{
+			return Convert.ToDouble(GetValue());
+		}
+
+		public virtual IntPtr ToIntPtr()
+		{
+			// Built from the integer of the process's pointer width, so a 32-bit process never
+			// passes a 64-bit value to the IntPtr constructor.
+			if (IntPtr.Size != 4)
+			{
+				return new IntPtr(ToInt64());
+			}
+			return new IntPtr(ToInt32());
+		}
+
+		public virtual UIntPtr ToUIntPtr()
+		{
+			if (IntPtr.Size != 4)
+			{
+				return new UIntPtr(ToUInt64());
+			}
+			return new UIntPtr(ToUInt32());
+		}
+
+		public virtual object ChangeType(Type type, bool isUnsigned)
+		{
+			throw new InvalidOperationException();
+		}
+	}
+
+	/// <summary>
+	/// A value already in the form the evaluation stack holds it.
+	/// </summary>
+	private abstract class Frame : Operand
+	{
+		public override Frame ToIntegerValue()
+		{
+			return this;
+		}
+	}
+
 	private sealed partial class DoubleValue : Frame
 	{
+		private double doubleValue;
+
+		public DoubleValue(double e)
+		{
+			doubleValue = e;
+		}
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(double);
+		}
+
+		public override Operand Clone()
+		{
+			return new DoubleValue(doubleValue);
+		}
+
+		public override object GetValue()
+		{
+			return doubleValue;
+		}
+
+		public override void SetValue(object e)
+		{
+			doubleValue = Convert.ToDouble(e);
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)doubleValue;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)doubleValue;
+		}
+
+		public override short ToInt16()
+		{
+			return (short)doubleValue;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)doubleValue;
+		}
+
+		public override int ToInt32()
+		{
+			return (int)doubleValue;
+		}
+
+		public override uint ToUInt32()
+		{
+			return (uint)doubleValue;
+		}
+
+		public override long ToInt64()
+		{
+			return (long)doubleValue;
+		}
+
+		public override ulong ToUInt64()
+		{
+			return (ulong)doubleValue;
+		}
+
+		public override float ToSingle()
+		{
+			return (float)doubleValue;
+		}
+
+		public override double ToDouble()
+		{
+			return doubleValue;
+		}
+
 		/// <summary>
 		/// Every integral target uses a checked cast, so a double out of range, or NaN, throws
 		/// OverflowException instead of wrapping. Fractions are truncated toward zero, so 3.9
@@ -62,9 +275,270 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
+	private sealed class Int32Value : Frame
+	{
+		private int int32Value;
+
+		public Int32Value(int e)
+		{
+			int32Value = e;
+		}
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(int);
+		}
+
+		public override Operand Clone()
+		{
+			return new Int32Value(int32Value);
+		}
+
+		public override object GetValue()
+		{
+			return int32Value;
+		}
+
+		public override void SetValue(object e)
+		{
+			int32Value = Convert.ToInt32(e);
+		}
+
+		/// <summary>
+		/// Read as unsigned for the .un instructions, so -1 becomes 4294967295.
+		/// </summary>
+		public override Operand ToUnsigned()
+		{
+			return new UInt32Holder((uint)int32Value);
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)int32Value;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)int32Value;
+		}
+
+		public override short ToInt16()
+		{
+			return (short)int32Value;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)int32Value;
+		}
+
+		public override int ToInt32()
+		{
+			return int32Value;
+		}
+
+		public override uint ToUInt32()
+		{
+			return (uint)int32Value;
+		}
+
+		public override long ToInt64()
+		{
+			return int32Value;
+		}
+
+		public override ulong ToUInt64()
+		{
+			return (ulong)int32Value;
+		}
+
+		public override float ToSingle()
+		{
+			return int32Value;
+		}
+
+		public override double ToDouble()
+		{
+			return int32Value;
+		}
+	}
+
+	private sealed class Int64Value : Frame
+	{
+		private long int64Value;
+
+		public Int64Value(long e)
+		{
+			int64Value = e;
+		}
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(long);
+		}
+
+		public override Operand Clone()
+		{
+			return new Int64Value(int64Value);
+		}
+
+		public override object GetValue()
+		{
+			return int64Value;
+		}
+
+		public override void SetValue(object e)
+		{
+			int64Value = Convert.ToInt64(e);
+		}
+
+		/// <summary>
+		/// Read as unsigned for the .un instructions, so -1 becomes 18446744073709551615.
+		/// </summary>
+		public override Operand ToUnsigned()
+		{
+			return new UInt64Value((ulong)int64Value);
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)int64Value;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)int64Value;
+		}
+
+		public override short ToInt16()
+		{
+			return (short)int64Value;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)int64Value;
+		}
+
+		public override int ToInt32()
+		{
+			return (int)int64Value;
+		}
+
+		public override uint ToUInt32()
+		{
+			return (uint)int64Value;
+		}
+
+		public override long ToInt64()
+		{
+			return int64Value;
+		}
+
+		public override ulong ToUInt64()
+		{
+			return (ulong)int64Value;
+		}
+
+		public override float ToSingle()
+		{
+			return int64Value;
+		}
+
+		public override double ToDouble()
+		{
+			return int64Value;
+		}
+	}
+
+	private sealed class SingleValue : Frame
+	{
+		private float singleValue;
+
+		public SingleValue(float e)
+		{
+			singleValue = e;
+		}
+
+		public override Type GetUnderlyingType()
+		{
+			return typeof(float);
+		}
+
+		public override Operand Clone()
+		{
+			return new SingleValue(singleValue);
+		}
+
+		public override object GetValue()
+		{
+			return singleValue;
+		}
+
+		public override void SetValue(object e)
+		{
+			singleValue = Convert.ToSingle(e);
+		}
+
+		public override sbyte ToSByte()
+		{
+			return (sbyte)singleValue;
+		}
+
+		public override byte ToByte()
+		{
+			return (byte)singleValue;
+		}
+
+		public override short ToInt16()
+		{
+			return (short)singleValue;
+		}
+
+		public override ushort ToUInt16()
+		{
+			return (ushort)singleValue;
+		}
+
+		public override int ToInt32()
+		{
+			return (int)singleValue;
+		}
+
+		public override uint ToUInt32()
+		{
+			return (uint)singleValue;
+		}
+
+		public override long ToInt64()
+		{
+			return (long)singleValue;
+		}
+
+		public override ulong ToUInt64()
+		{
+			return (ulong)singleValue;
+		}
+
+		public override float ToSingle()
+		{
+			return singleValue;
+		}
+
+		public override double ToDouble()
+		{
+			return singleValue;
+		}
+	}
+
 	private sealed partial class StringValue : Frame
 	{
 		private string stringValue;
+
+		public StringValue(string e)
+		{
+			stringValue = e;
+		}
 
 		public override Type GetUnderlyingType()
 		{
@@ -111,6 +585,11 @@ public partial class ArithmeticEvaluator
 	private sealed partial class Int16Holder : Operand
 	{
 		private short int16Value;
+
+		public Int16Holder(short e)
+		{
+			int16Value = e;
+		}
 
 		public override Type GetUnderlyingType()
 		{
@@ -287,6 +766,11 @@ public partial class ArithmeticEvaluator
 	{
 		private char charValue;
 
+		public CharHolder(char e)
+		{
+			charValue = e;
+		}
+
 		public override Type GetUnderlyingType()
 		{
 			return typeof(char);
@@ -415,6 +899,11 @@ public partial class ArithmeticEvaluator
 	{
 		private sbyte sbyteValue;
 
+		public SByteHolder(sbyte e)
+		{
+			sbyteValue = e;
+		}
+
 		public override Type GetUnderlyingType()
 		{
 			return typeof(sbyte);
@@ -474,6 +963,11 @@ public partial class ArithmeticEvaluator
 	private sealed partial class UInt32Holder : Operand
 	{
 		private uint uint32Value;
+
+		public UInt32Holder(uint e)
+		{
+			uint32Value = e;
+		}
 
 		public override Type GetUnderlyingType()
 		{
@@ -662,6 +1156,12 @@ public partial class ArithmeticEvaluator
 
 		private Operand innerValue;
 
+		public PointerValue(object e, Type i)
+		{
+			storedType = i;
+			SetValue(e);
+		}
+
 		private static unsafe Operand FromObject(object e)
 		{
 			IntPtr pointer;
@@ -808,6 +1308,11 @@ public partial class ArithmeticEvaluator
 	{
 		private object wrappedObject;
 
+		public StructValue(object e)
+		{
+			wrappedObject = e;
+		}
+
 		public override Type GetUnderlyingType()
 		{
 			return typeof(ValueType);
@@ -889,6 +1394,11 @@ public partial class ArithmeticEvaluator
 	{
 		private Operand innerValue;
 
+		public BoxedWrapper(Operand e)
+		{
+			innerValue = e;
+		}
+
 		public override Type GetUnderlyingType()
 		{
 			return innerValue.GetUnderlyingType();
@@ -924,6 +1434,12 @@ public partial class ArithmeticEvaluator
 		private Operand first;
 
 		private Operand second;
+
+		public ChainAccessor(Operand e, Operand i)
+		{
+			first = e;
+			second = i;
+		}
 
 		public override Type GetUnderlyingType()
 		{

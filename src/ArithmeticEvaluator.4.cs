@@ -93,6 +93,12 @@ public partial class ArithmeticEvaluator
 
 		private object target;
 
+		public FieldAccess(FieldInfo fieldInfo, object targetObject)
+		{
+			field = fieldInfo;
+			target = targetObject;
+		}
+
 		public override Type GetUnderlyingType()
 		{
 			return field.FieldType;
@@ -119,6 +125,12 @@ public partial class ArithmeticEvaluator
 		private Array array;
 
 		private int index;
+
+		public ArrayElementAccessor(Array arrayValue, int elementIndex)
+		{
+			array = arrayValue;
+			index = elementIndex;
+		}
 
 		public override Type GetUnderlyingType()
 		{
@@ -317,6 +329,11 @@ public partial class ArithmeticEvaluator
 
 		private Operand inner;
 
+		public UIntPtrAccessor(UIntPtr value)
+		{
+			SetValue(value);
+		}
+
 		private static Operand WrapUIntPtr(UIntPtr value)
 		{
 			if (4 == IntPtr.Size)
@@ -431,6 +448,11 @@ public partial class ArithmeticEvaluator
 		private Enum enumValue;
 
 		private Operand inner;
+
+		public EnumAccessor(Enum value)
+		{
+			SetValue(value);
+		}
 
 		/// <summary>
 		/// Enums based on 8-, 16- and 32-bit types all collapse to a 32-bit value, and 64-bit ones
@@ -588,6 +610,12 @@ public partial class ArithmeticEvaluator
 		private IntPtr address;
 
 		private Type pointeeType;
+
+		public PointerAccessor(IntPtr value, Type type)
+		{
+			address = value;
+			pointeeType = type;
+		}
 
 		public override Type GetUnderlyingType()
 		{

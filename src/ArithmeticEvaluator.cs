@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Reflection.Emit;
 
 /**
  * 解释：
@@ -7,6 +8,132 @@ using System.Reflection;
  */
 public partial class ArithmeticEvaluator
 {
+    /// <summary>
+    /// Runs one IL instruction on the values it takes from the evaluation stack, given in the
+    /// order they were pushed, and returns what it pushes. Any other instruction throws
+    /// InvalidOperationException.
+    /// </summary>
+    public object Evaluate(OpCode opCode, params object[] values)
+    {
+        Frame[] stack = Array.ConvertAll(values, ToFrame);
+        string name = opCode.Name;
+        bool isChecked = name.Contains(".ovf");
+        bool isUnsigned = name.EndsWith(".un");
+        switch (name)
+        {
+            case "sub":
+            case "sub.ovf":
+            case "sub.ovf.un":
+                return Push(Subtract(stack[0], stack[1], isChecked, isUnsigned).GetValue());
+            case "mul":
+            case "mul.ovf":
+            case "mul.ovf.un":
+                return Push(Multiply(stack[0], stack[1], isChecked, isUnsigned).GetValue());
+            case "div":
+            case "div.un":
+                return Push(Divide(stack[0], stack[1], isUnsigned).GetValue());
+            case "rem":
+            case "rem.un":
+                return Push(Modulo(stack[0], stack[1], isUnsigned).GetValue());
+            case "and":
+                return Push(BitwiseAnd(stack[0], stack[1]).GetValue());
+            case "or":
+                return Push(BitwiseOr(stack[0], stack[1]).GetValue());
+            case "xor":
+                return Push(BitwiseXor(stack[0], stack[1]).GetValue());
+            case "shl":
+                return Push(ShiftLeft(stack[0], stack[1]).GetValue());
+            case "shr":
+            case "shr.un":
+                return Push(ShiftRight(stack[0], stack[1], isUnsigned).GetValue());
+            case "neg":
+                return Push(Negate(stack[0]).GetValue());
+            case "not":
+                return Push(BitwiseNot(stack[0]).GetValue());
+            // Two distinct objects are unordered: only cgt.un and clt.un hold for them, as
+            // compilers use cgt.un for "x != null".
+            case "ceq":
+                return Compare(stack[0], stack[1], false, 1) == 0 ? 1 : 0;
+            case "cgt":
+            case "cgt.un":
+                return Compare(stack[0], stack[1], isUnsigned, isUnsigned ? 1 : -1) > 0 ? 1 : 0;
+            case "clt":
+            case "clt.un":
+                return Compare(stack[0], stack[1], isUnsigned, isUnsigned ? -1 : 1) < 0 ? 1 : 0;
+        }
+        throw new InvalidOperationException();
+    }
+
+    /// <summary>
+    /// The one factory of operands: wraps a value by its runtime type and gives it as the
+    /// evaluation stack holds it, so a narrow integer, bool or char becomes an int.
+    /// </summary>
+    private static unsafe Frame ToFrame(object value)
+    {
+        Operand operand = value switch
+        {
+            bool boolean => new BoolValue(boolean),
+            char character => new CharHolder(character),
+            sbyte int8 => new SByteHolder(int8),
+            byte uint8 => new ByteHolder(uint8),
+            short int16 => new Int16Holder(int16),
+            ushort uint16 => new UInt16Holder(uint16),
+            int int32 => new Int32Value(int32),
+            uint uint32 => new UInt32Holder(uint32),
+            long int64 => new Int64Value(int64),
+            ulong uint64 => new UInt64Value(uint64),
+            float single => new SingleValue(single),
+            double number => new DoubleValue(number),
+            string text => new StringValue(text),
+            // A boxed pointer does not tell its own pointer type.
+            Pointer => new PointerValue(value, typeof(void*)),
+            IntPtr pointer => new IntPtrAccessor(pointer),
+            UIntPtr pointer => new UIntPtrAccessor(pointer),
+            Enum enumValue => new EnumAccessor(enumValue),
+            Array array => new ArrayHolder(array),
+            ValueType => new StructValue(value),
+            _ => new ExceptionFrame(value),
+        };
+        return operand.ToIntegerValue();
+    }
+
+    /// <summary>
+    /// A result as the evaluation stack holds it, given back as a plain value.
+    /// </summary>
+    private static object Push(object result)
+    {
+        return ToFrame(result).GetValue();
+    }
+
+    /// <summary>
+    /// The type code two stack values are computed in: Double, Single, a pointer's code, Int64
+    /// or Int32, the first that either side has. A side that reports Empty takes the other
+    /// side's code; any other pair gives the left code, which the operations reject.
+    /// </summary>
+    private static TypeCode ResolveCommonTypeCode(Operand left, Operand right)
+    {
+        TypeCode leftCode = left.GetTypeCode();
+        TypeCode rightCode = right.GetTypeCode();
+        if (leftCode == TypeCode.Empty)
+        {
+            leftCode = rightCode;
+        }
+        if (rightCode == TypeCode.Empty)
+        {
+            rightCode = leftCode;
+        }
+        // PointerValue reports the unsigned code of the process's pointer width.
+        TypeCode pointerCode = IntPtr.Size == 4 ? TypeCode.UInt32 : TypeCode.UInt64;
+        foreach (TypeCode code in new[] { TypeCode.Double, TypeCode.Single, pointerCode, TypeCode.Int64, TypeCode.Int32 })
+        {
+            if (leftCode == code || rightCode == code)
+            {
+                return code;
+            }
+        }
+        return leftCode;
+    }
+
     /// <summary>
     /// Subtracts two operands after resolving them to one common type code. The 32- and 64-bit
     /// unsigned codes go to the pointer path. Any other code throws InvalidOperationException.
