@@ -361,6 +361,15 @@ public partial class ArithmeticEvaluator
 		{
 			return int32Value;
 		}
+
+		/// <summary>
+		/// Checked as Int64Value's, which holds every int and uint. With isUnsigned the value is
+		/// read as uint first, so conv.ovf.i4.un of -1 overflows and conv.ovf.u4.un of -1 does not.
+		/// </summary>
+		public override object ChangeType(Type type, bool isUnsigned)
+		{
+			return new Int64Value(isUnsigned ? (long)ToUInt32() : int32Value).ChangeType(type, false);
+		}
 	}
 
 	private sealed class Int64Value : Frame
@@ -449,6 +458,46 @@ public partial class ArithmeticEvaluator
 		{
 			return int64Value;
 		}
+
+		/// <summary>
+		/// Every target uses a checked cast, so a value out of its range throws OverflowException.
+		/// With isUnsigned the value is read as ulong first, so -1 fits ulong but not long. Types
+		/// with no case throw ArgumentException.
+		/// </summary>
+		public override object ChangeType(Type type, bool isUnsigned)
+		{
+			// Int128 holds every long and ulong, so one set of checked casts serves both readings.
+			Int128 value = isUnsigned ? ToUInt64() : int64Value;
+			if (type == typeof(IntPtr))
+			{
+				return new IntPtr(checked((long)value));
+			}
+			if (type == typeof(UIntPtr))
+			{
+				return new UIntPtr(checked((ulong)value));
+			}
+			switch (Type.GetTypeCode(type))
+			{
+				case TypeCode.SByte:
+					return checked((sbyte)value);
+				case TypeCode.Byte:
+					return checked((byte)value);
+				case TypeCode.Int16:
+					return checked((short)value);
+				case TypeCode.UInt16:
+					return checked((ushort)value);
+				case TypeCode.Int32:
+					return checked((int)value);
+				case TypeCode.UInt32:
+					return checked((uint)value);
+				case TypeCode.Int64:
+					return checked((long)value);
+				case TypeCode.UInt64:
+					return checked((ulong)value);
+				default:
+					throw new ArgumentException();
+			}
+		}
 	}
 
 	private sealed class SingleValue : Frame
@@ -528,6 +577,14 @@ public partial class ArithmeticEvaluator
 		public override double ToDouble()
 		{
 			return singleValue;
+		}
+
+		/// <summary>
+		/// A float converts as the same value held as a double, by DoubleValue's checked rules.
+		/// </summary>
+		public override object ChangeType(Type type, bool isUnsigned)
+		{
+			return new DoubleValue(singleValue).ChangeType(type, isUnsigned);
 		}
 	}
 

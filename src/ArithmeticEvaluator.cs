@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
 
@@ -19,8 +20,17 @@ public partial class ArithmeticEvaluator
         string name = opCode.Name;
         bool isChecked = name.Contains(".ovf");
         bool isUnsigned = name.EndsWith(".un");
+        // The type an instruction's suffix names, as i1 in conv.ovf.i1.un.
+        string suffix = name.Substring(name.IndexOf('.') + 1).Replace("ovf.", "").Replace(".un", "");
+        SuffixTypes.TryGetValue(suffix, out Type type);
+        if (name.StartsWith("conv.") && type != null)
+        {
+            return Push(isChecked ? stack[0].ChangeType(type, isUnsigned) : ToType(stack[0], type));
+        }
         switch (name)
         {
+            case "conv.r.un":
+                return Push(stack[0].ToUnsigned().ToDouble());
             case "sub":
             case "sub.ovf":
             case "sub.ovf.un":
@@ -60,6 +70,53 @@ public partial class ArithmeticEvaluator
             case "clt":
             case "clt.un":
                 return Compare(stack[0], stack[1], isUnsigned, isUnsigned ? -1 : 1) < 0 ? 1 : 0;
+        }
+        throw new InvalidOperationException();
+    }
+
+    private static readonly Dictionary<string, Type> SuffixTypes = new Dictionary<string, Type>
+    {
+        { "i1", typeof(sbyte) }, { "u1", typeof(byte) }, { "i2", typeof(short) },
+        { "u2", typeof(ushort) }, { "i4", typeof(int) }, { "u4", typeof(uint) },
+        { "i8", typeof(long) }, { "u8", typeof(ulong) }, { "r4", typeof(float) },
+        { "r8", typeof(double) }, { "i", typeof(IntPtr) }, { "u", typeof(UIntPtr) },
+    };
+
+    /// <summary>
+    /// The operand converted unchecked to a type of SuffixTypes, through its To... member.
+    /// </summary>
+    private static object ToType(Operand operand, Type type)
+    {
+        if (type == typeof(IntPtr))
+        {
+            return operand.ToIntPtr();
+        }
+        if (type == typeof(UIntPtr))
+        {
+            return operand.ToUIntPtr();
+        }
+        switch (Type.GetTypeCode(type))
+        {
+            case TypeCode.SByte:
+                return operand.ToSByte();
+            case TypeCode.Byte:
+                return operand.ToByte();
+            case TypeCode.Int16:
+                return operand.ToInt16();
+            case TypeCode.UInt16:
+                return operand.ToUInt16();
+            case TypeCode.Int32:
+                return operand.ToInt32();
+            case TypeCode.UInt32:
+                return operand.ToUInt32();
+            case TypeCode.Int64:
+                return operand.ToInt64();
+            case TypeCode.UInt64:
+                return operand.ToUInt64();
+            case TypeCode.Single:
+                return operand.ToSingle();
+            case TypeCode.Double:
+                return operand.ToDouble();
         }
         throw new InvalidOperationException();
     }
@@ -124,7 +181,8 @@ public partial class ArithmeticEvaluator
         }
         // PointerValue reports the unsigned code of the process's pointer width.
         TypeCode pointerCode = IntPtr.Size == 4 ? TypeCode.UInt32 : TypeCode.UInt64;
-        foreach (TypeCode code in new[] { TypeCode.Double, TypeCode.Single, pointerCode, TypeCode.Int64, TypeCode.Int32 })
+        TypeCode[] order = { TypeCode.Double, TypeCode.Single, pointerCode, TypeCode.Int64, TypeCode.Int32 };
+        foreach (TypeCode code in order)
         {
             if (leftCode == code || rightCode == code)
             {

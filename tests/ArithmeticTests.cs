@@ -5,7 +5,7 @@ using Xunit;
 
 public class ArithmeticTests
 {
-    private static object Run(OpCode opCode, params object[] values)
+    internal static object Run(OpCode opCode, params object[] values)
     {
         return new ArithmeticEvaluator().Evaluate(opCode, values);
     }
