@@ -20,15 +20,47 @@ public partial class ArithmeticEvaluator
         string name = opCode.Name;
         bool isChecked = name.Contains(".ovf");
         bool isUnsigned = name.EndsWith(".un");
-        // The type an instruction's suffix names, as i1 in conv.ovf.i1.un.
+        bool isLoad = name.StartsWith("ld");
+        // The type an instruction's suffix names, as i1 in conv.ovf.i1.un and ldelem.i1. Such
+        // instructions, and ldelem.ref and stelem.ref, go by their family, as "ldelem.".
         string suffix = name.Substring(name.IndexOf('.') + 1).Replace("ovf.", "").Replace(".un", "");
         SuffixTypes.TryGetValue(suffix, out Type type);
-        if (name.StartsWith("conv.") && type != null)
+        string family = type != null || suffix == "ref" ? name.Remove(name.IndexOf('.') + 1) : name;
+        switch (family)
         {
-            return Push(isChecked ? stack[0].ChangeType(type, isUnsigned) : ToType(stack[0], type));
-        }
-        switch (name)
-        {
+            case "conv.":
+                return Push(isChecked ? stack[0].ChangeType(type, isUnsigned) : ToType(stack[0], type));
+            case "ldind." when type != null:
+            case "stind." when type != null:
+                {
+                    PointerAccessor memory = new PointerAccessor(stack[0].ToIntPtr(), type);
+                    return isLoad ? Push(ToType(memory, type)) : Store(memory, stack[1], type);
+                }
+            // A field, method or type token comes first in values, before the stack values.
+            case "ldobj":
+            case "stobj":
+                {
+                    Type structType = (Type)values[0];
+                    PointerAccessor memory = new PointerAccessor(stack[1].ToIntPtr(), structType);
+                    return isLoad ? Push(memory.GetValue()) : Store(memory, stack[2], structType);
+                }
+            case "ldfld":
+            case "ldsfld":
+            case "stfld":
+            case "stsfld":
+                {
+                    object target = name.Contains("sfld") ? null : values[1];
+                    FieldAccess field = new FieldAccess((FieldInfo)values[0], target);
+                    return isLoad ? Push(field.GetValue()) : Store(field, stack[^1]);
+                }
+            case "ldelem.":
+            case "stelem.":
+                {
+                    Operand element = new ArrayElementAccessor((Array)values[0], stack[1].ToInt32());
+                    return isLoad ? Push(element.GetValue()) : Store(element, stack[2]);
+                }
+            case "ldftn":
+                return Push(new MethodAccessor((MethodBase)values[0]).ToIntPtr());
             case "conv.r.un":
                 return Push(stack[0].ToUnsigned().ToDouble());
             case "sub":
@@ -119,6 +151,18 @@ public partial class ArithmeticEvaluator
                 return operand.ToDouble();
         }
         throw new InvalidOperationException();
+    }
+
+    /// <summary>
+    /// Writes a stack value to a location, narrowed unchecked to the type given, else to the
+    /// location's own, when the suffix table has that type, as IL stores narrow a stack int. A
+    /// store pushes nothing.
+    /// </summary>
+    private static object Store(Operand location, Operand value, Type type = null)
+    {
+        type ??= location.GetUnderlyingType();
+        location.SetValue(SuffixTypes.ContainsValue(type) ? ToType(value, type) : value.GetValue());
+        return null;
     }
 
     /// <summary>
