@@ -405,8 +405,8 @@ public partial class ArithmeticEvaluator
                 {
                     float left = (p ? e.ToUnsigned() : e).ToSingle();
                     float right = (p ? i.ToUnsigned() : i).ToSingle();
-                    double product = left * right;
-                    return new DoubleValue(product);
+                    float product = left * right;
+                    return new SingleValue(product);
                 }
             case TypeCode.Double:
                 {

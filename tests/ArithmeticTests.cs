@@ -35,6 +35,7 @@ public class ArithmeticTests
         Assert.Equal(-1, Run(OpCodes.Sub_Ovf, 1u, 2u));
         Assert.Throws<OverflowException>(() => Run(OpCodes.Sub_Ovf_Un, 1u, 2u));
         Assert.Equal(42, Run(OpCodes.Mul, 6, 7));
+        Assert.Equal(3f, Run(OpCodes.Mul, 1.5f, 2f));
         Assert.Throws<OverflowException>(() => Run(OpCodes.Mul_Ovf, int.MaxValue, 2));
     }
 
