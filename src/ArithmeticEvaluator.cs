@@ -240,53 +240,53 @@ public partial class ArithmeticEvaluator
     /// Subtracts two operands after resolving them to one common type code. The 32- and 64-bit
     /// unsigned codes go to the pointer path. Any other code throws InvalidOperationException.
     /// </summary>
-    private unsafe Operand Subtract(Operand e, Operand i, bool m, bool p)
+    private unsafe Operand Subtract(Operand leftOperand, Operand rightOperand, bool isChecked, bool isUnsigned)
     {
-        TypeCode typeCode = ResolveCommonTypeCode(e, i);
+        TypeCode typeCode = ResolveCommonTypeCode(leftOperand, rightOperand);
         switch (typeCode)
         {
             case TypeCode.Int32:
                 {
                     int difference;
-                    if (p)
+                    if (isUnsigned)
                     {
-                        uint left = e.ToUInt32();
-                        uint right = i.ToUInt32();
-                        // When p is set, the operands are read as unsigned and the wrapped result
+                        uint left = leftOperand.ToUInt32();
+                        uint right = rightOperand.ToUInt32();
+                        // With isUnsigned, the operands are read as unsigned and the wrapped result
                         // is cast back to int. For example, 1u - 2u gives 0xFFFFFFFF, which is
-                        // stored as -1. When m is set, checked arithmetic throws OverflowException
+                        // stored as -1. With isChecked, checked arithmetic throws OverflowException
                         // instead, so 1u - 2u fails even though the signed reading would be fine.
-                        difference = (int)(m ? checked(left - right) : left - right);
+                        difference = (int)(isChecked ? checked(left - right) : left - right);
                     }
                     else
                     {
-                        int left = e.ToInt32();
-                        int right = i.ToInt32();
-                        // Signed path: when m is set, int.MinValue - 1 throws; otherwise it wraps
+                        int left = leftOperand.ToInt32();
+                        int right = rightOperand.ToInt32();
+                        // Signed path: with isChecked, int.MinValue - 1 throws; otherwise it wraps
                         // to int.MaxValue.
-                        difference = m ? checked(left - right) : left - right;
+                        difference = isChecked ? checked(left - right) : left - right;
                     }
                     return new Int32Value(difference);
                 }
             case TypeCode.UInt32:
                 {
                     int offset;
-                    if (p)
+                    if (isUnsigned)
                     {
-                        uint left = e.ToUInt32();
-                        uint right = i.ToUInt32();
-                        offset = (int)(m ? checked(left - right) : left - right);
+                        uint left = leftOperand.ToUInt32();
+                        uint right = rightOperand.ToUInt32();
+                        offset = (int)(isChecked ? checked(left - right) : left - right);
                     }
                     else
                     {
-                        int left = e.ToInt32();
-                        int right = i.ToInt32();
-                        offset = m ? checked(left - right) : left - right;
+                        int left = leftOperand.ToInt32();
+                        int right = rightOperand.ToInt32();
+                        offset = isChecked ? checked(left - right) : left - right;
                     }
                     // The pointer operand is whichever side has this type code; when the left
                     // side's code differs, the right side is taken as the pointer. The result
                     // keeps that pointer's stored type.
-                    PointerValue pointer = e.GetTypeCode() != typeCode ? (PointerValue)i : (PointerValue)e;
+                    PointerValue pointer = leftOperand.GetTypeCode() != typeCode ? (PointerValue)rightOperand : (PointerValue)leftOperand;
                     // The difference is used as a raw address, not scaled by element size. For
                     // example, addresses 0x1010 minus 0x1000 give 0x10.
                     IntPtr address = new IntPtr(offset);
@@ -296,40 +296,40 @@ public partial class ArithmeticEvaluator
             case TypeCode.Int64:
                 {
                     long difference;
-                    if (p)
+                    if (isUnsigned)
                     {
-                        ulong left = e.ToUInt64();
-                        ulong right = i.ToUInt64();
-                        // Same unsigned-then-cast rule at 64 bits. With m set, any right operand
+                        ulong left = leftOperand.ToUInt64();
+                        ulong right = rightOperand.ToUInt64();
+                        // Same unsigned-then-cast rule at 64 bits. With isChecked, a right operand
                         // larger than the left throws.
-                        difference = (long)(m ? checked(left - right) : left - right);
+                        difference = (long)(isChecked ? checked(left - right) : left - right);
                     }
                     else
                     {
-                        long left = e.ToInt64();
-                        long right = i.ToInt64();
-                        difference = m ? checked(left - right) : left - right;
+                        long left = leftOperand.ToInt64();
+                        long right = rightOperand.ToInt64();
+                        difference = isChecked ? checked(left - right) : left - right;
                     }
                     return new Int64Value(difference);
                 }
             case TypeCode.UInt64:
                 {
                     long offset;
-                    if (p)
+                    if (isUnsigned)
                     {
-                        ulong left = e.ToUInt64();
-                        ulong right = i.ToUInt64();
-                        offset = (long)(m ? checked(left - right) : left - right);
+                        ulong left = leftOperand.ToUInt64();
+                        ulong right = rightOperand.ToUInt64();
+                        offset = (long)(isChecked ? checked(left - right) : left - right);
                     }
                     else
                     {
-                        long left = e.ToInt64();
-                        long right = i.ToInt64();
-                        offset = m ? checked(left - right) : left - right;
+                        long left = leftOperand.ToInt64();
+                        long right = rightOperand.ToInt64();
+                        offset = isChecked ? checked(left - right) : left - right;
                     }
                     // The pointer side is chosen the same way as in the 32-bit case, and the
                     // result keeps its stored type.
-                    PointerValue pointer = e.GetTypeCode() != typeCode ? (PointerValue)i : (PointerValue)e;
+                    PointerValue pointer = leftOperand.GetTypeCode() != typeCode ? (PointerValue)rightOperand : (PointerValue)leftOperand;
                     // This is a 64-bit offset. On a 32-bit process, IntPtr throws
                     // OverflowException if the value does not fit.
                     IntPtr address = new IntPtr(offset);
@@ -338,16 +338,16 @@ public partial class ArithmeticEvaluator
                 }
             case TypeCode.Single:
                 {
-                    // When p is set, each operand is first converted to its unsigned form, so a
+                    // With isUnsigned, each operand is first converted to its unsigned form, so a
                     // negative integer operand becomes a large positive float.
-                    float left = (p ? e.ToUnsigned() : e).ToSingle();
-                    float right = (p ? i.ToUnsigned() : i).ToSingle();
+                    float left = (isUnsigned ? leftOperand.ToUnsigned() : leftOperand).ToSingle();
+                    float right = (isUnsigned ? rightOperand.ToUnsigned() : rightOperand).ToSingle();
                     return new SingleValue(left - right);
                 }
             case TypeCode.Double:
                 {
-                    double left = (p ? e.ToUnsigned() : e).ToDouble();
-                    double right = (p ? i.ToUnsigned() : i).ToDouble();
+                    double left = (isUnsigned ? leftOperand.ToUnsigned() : leftOperand).ToDouble();
+                    double right = (isUnsigned ? rightOperand.ToUnsigned() : rightOperand).ToDouble();
                     return new DoubleValue(left - right);
                 }
         }
@@ -358,60 +358,60 @@ public partial class ArithmeticEvaluator
     /// Multiplies two operands using the common type code. Only Int32, Int64, Single and Double are
     /// accepted; any other code throws.
     /// </summary>
-    private Operand Multiply(Operand e, Operand i, bool m, bool p)
+    private Operand Multiply(Operand leftOperand, Operand rightOperand, bool isChecked, bool isUnsigned)
     {
-        TypeCode typeCode = ResolveCommonTypeCode(e, i);
+        TypeCode typeCode = ResolveCommonTypeCode(leftOperand, rightOperand);
         switch (typeCode)
         {
             case TypeCode.Int32:
                 {
                     int product;
-                    if (p)
+                    if (isUnsigned)
                     {
-                        uint left = e.ToUInt32();
-                        uint right = i.ToUInt32();
-                        // Unsigned multiply when p is set. For example, 0x10000u * 0x10000u wraps
-                        // to 0, or throws when m is set.
-                        product = (int)(m ? checked(left * right) : left * right);
+                        uint left = leftOperand.ToUInt32();
+                        uint right = rightOperand.ToUInt32();
+                        // Unsigned multiply with isUnsigned. For example, 0x10000u * 0x10000u wraps
+                        // to 0, or throws with isChecked.
+                        product = (int)(isChecked ? checked(left * right) : left * right);
                     }
                     else
                     {
-                        int left = e.ToInt32();
-                        int right = i.ToInt32();
-                        product = m ? checked(left * right) : left * right;
+                        int left = leftOperand.ToInt32();
+                        int right = rightOperand.ToInt32();
+                        product = isChecked ? checked(left * right) : left * right;
                     }
                     return new Int32Value(product);
                 }
             case TypeCode.Int64:
                 {
                     long product;
-                    if (p)
+                    if (isUnsigned)
                     {
-                        ulong left = e.ToUInt64();
-                        ulong right = i.ToUInt64();
+                        ulong left = leftOperand.ToUInt64();
+                        ulong right = rightOperand.ToUInt64();
                         // The 64-bit unsigned product is reinterpreted as long, so results above
                         // long.MaxValue come out negative.
-                        product = (long)(m ? checked(left * right) : left * right);
+                        product = (long)(isChecked ? checked(left * right) : left * right);
                     }
                     else
                     {
-                        long left = e.ToInt64();
-                        long right = i.ToInt64();
-                        product = m ? checked(left * right) : left * right;
+                        long left = leftOperand.ToInt64();
+                        long right = rightOperand.ToInt64();
+                        product = isChecked ? checked(left * right) : left * right;
                     }
                     return new Int64Value(product);
                 }
             case TypeCode.Single:
                 {
-                    float left = (p ? e.ToUnsigned() : e).ToSingle();
-                    float right = (p ? i.ToUnsigned() : i).ToSingle();
+                    float left = (isUnsigned ? leftOperand.ToUnsigned() : leftOperand).ToSingle();
+                    float right = (isUnsigned ? rightOperand.ToUnsigned() : rightOperand).ToSingle();
                     float product = left * right;
                     return new SingleValue(product);
                 }
             case TypeCode.Double:
                 {
-                    double left = (p ? e.ToUnsigned() : e).ToDouble();
-                    double right = (p ? i.ToUnsigned() : i).ToDouble();
+                    double left = (isUnsigned ? leftOperand.ToUnsigned() : leftOperand).ToDouble();
+                    double right = (isUnsigned ? rightOperand.ToUnsigned() : rightOperand).ToDouble();
                     return new DoubleValue(left * right);
                 }
         }
@@ -423,26 +423,26 @@ public partial class ArithmeticEvaluator
     /// division truncates toward zero. Float and double division by zero follows IEEE rules and
     /// gives infinity or NaN.
     /// </summary>
-    private Operand Divide(Operand e, Operand i, bool m)
+    private Operand Divide(Operand leftOperand, Operand rightOperand, bool isUnsigned)
     {
-        TypeCode typeCode = ResolveCommonTypeCode(e, i);
+        TypeCode typeCode = ResolveCommonTypeCode(leftOperand, rightOperand);
         switch (typeCode)
         {
             case TypeCode.Int32:
                 {
                     int quotient;
-                    if (m)
+                    if (isUnsigned)
                     {
-                        uint left = e.ToUInt32();
-                        uint right = i.ToUInt32();
-                        // Unsigned division when m is set. For example, -2 read as 0xFFFFFFFE
+                        uint left = leftOperand.ToUInt32();
+                        uint right = rightOperand.ToUInt32();
+                        // Unsigned division with isUnsigned. For example, -2 read as 0xFFFFFFFE
                         // divided by 2 gives 0x7FFFFFFF, not -1.
                         quotient = (int)(left / right);
                     }
                     else
                     {
-                        int left = e.ToInt32();
-                        int right = i.ToInt32();
+                        int left = leftOperand.ToInt32();
+                        int right = rightOperand.ToInt32();
                         // int.MinValue / -1 throws OverflowException even without checked
                         // arithmetic.
                         quotient = left / right;
@@ -452,30 +452,30 @@ public partial class ArithmeticEvaluator
             case TypeCode.Int64:
                 {
                     long quotient;
-                    if (m)
+                    if (isUnsigned)
                     {
-                        ulong left = e.ToUInt64();
-                        ulong right = i.ToUInt64();
+                        ulong left = leftOperand.ToUInt64();
+                        ulong right = rightOperand.ToUInt64();
                         quotient = (long)(left / right);
                     }
                     else
                     {
-                        long left = e.ToInt64();
-                        long right = i.ToInt64();
+                        long left = leftOperand.ToInt64();
+                        long right = rightOperand.ToInt64();
                         quotient = left / right;
                     }
                     return new Int64Value(quotient);
                 }
             case TypeCode.Single:
                 {
-                    float left = (m ? e.ToUnsigned() : e).ToSingle();
-                    float right = (m ? i.ToUnsigned() : i).ToSingle();
+                    float left = (isUnsigned ? leftOperand.ToUnsigned() : leftOperand).ToSingle();
+                    float right = (isUnsigned ? rightOperand.ToUnsigned() : rightOperand).ToSingle();
                     return new SingleValue(left / right);
                 }
             case TypeCode.Double:
                 {
-                    double left = (m ? e.ToUnsigned() : e).ToDouble();
-                    double right = (m ? i.ToUnsigned() : i).ToDouble();
+                    double left = (isUnsigned ? leftOperand.ToUnsigned() : leftOperand).ToDouble();
+                    double right = (isUnsigned ? rightOperand.ToUnsigned() : rightOperand).ToDouble();
                     return new DoubleValue(left / right);
                 }
         }
@@ -486,36 +486,36 @@ public partial class ArithmeticEvaluator
     /// The case is picked from the left operand's type code alone, and the right operand is
     /// converted to match it. A zero right operand throws DivideByZeroException.
     /// </summary>
-    private Operand Modulo(Operand e, Operand i, bool m)
+    private Operand Modulo(Operand leftOperand, Operand rightOperand, bool isUnsigned)
     {
-        TypeCode typeCode = e.GetTypeCode();
+        TypeCode typeCode = leftOperand.GetTypeCode();
         switch (typeCode)
         {
             case TypeCode.Int32:
                 {
-                    if (m)
+                    if (isUnsigned)
                     {
-                        uint left = e.ToUInt32();
-                        uint right = i.ToUInt32();
+                        uint left = leftOperand.ToUInt32();
+                        uint right = rightOperand.ToUInt32();
                         // Unsigned remainder. For example, -1 read as 0xFFFFFFFF % 10 gives 5.
                         return new Int32Value((int)(left % right));
                     }
-                    int signedLeft = e.ToInt32();
-                    int signedRight = i.ToInt32();
+                    int signedLeft = leftOperand.ToInt32();
+                    int signedRight = rightOperand.ToInt32();
                     // The sign of the remainder follows the left operand. For example, -7 % 3
                     // gives -1.
                     return new Int32Value(signedLeft % signedRight);
                 }
             case TypeCode.Int64:
                 {
-                    if (m)
+                    if (isUnsigned)
                     {
-                        ulong left = e.ToUInt64();
-                        ulong right = i.ToUInt64();
+                        ulong left = leftOperand.ToUInt64();
+                        ulong right = rightOperand.ToUInt64();
                         return new Int64Value((long)(left % right));
                     }
-                    long signedLeft = e.ToInt64();
-                    long signedRight = i.ToInt64();
+                    long signedLeft = leftOperand.ToInt64();
+                    long signedRight = rightOperand.ToInt64();
                     return new Int64Value(signedLeft % signedRight);
                 }
         }
@@ -526,21 +526,21 @@ public partial class ArithmeticEvaluator
     /// Exclusive-or on the common type code. The Int32 and Int64 cases combine bits directly; any
     /// code not listed throws.
     /// </summary>
-    private Operand BitwiseXor(Operand e, Operand i)
+    private Operand BitwiseXor(Operand leftOperand, Operand rightOperand)
     {
-        TypeCode typeCode = ResolveCommonTypeCode(e, i);
+        TypeCode typeCode = ResolveCommonTypeCode(leftOperand, rightOperand);
         switch (typeCode)
         {
             case TypeCode.Int32:
                 {
-                    int left = e.ToInt32();
-                    int right = i.ToInt32();
+                    int left = leftOperand.ToInt32();
+                    int right = rightOperand.ToInt32();
                     return new Int32Value(left ^ right);
                 }
             case TypeCode.Int64:
                 {
-                    long left = e.ToInt64();
-                    long right = i.ToInt64();
+                    long left = leftOperand.ToInt64();
+                    long right = rightOperand.ToInt64();
                     return new Int64Value(left ^ right);
                 }
             case TypeCode.Single:
