@@ -153,7 +153,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed class MethodAccessor : Frame
+	private sealed class MethodAccessor : StackValue
 	{
 		private MethodBase method;
 
@@ -196,7 +196,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed class IntPtrAccessor : Frame
+	private sealed class IntPtrAccessor : StackValue
 	{
 		private IntPtr pointer;
 
@@ -323,7 +323,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class UIntPtrAccessor : Frame
+	private sealed partial class UIntPtrAccessor : StackValue
 	{
 		private UIntPtr pointer;
 
@@ -443,7 +443,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class EnumAccessor : Frame
+	private sealed partial class EnumAccessor : StackValue
 	{
 		private Enum enumValue;
 

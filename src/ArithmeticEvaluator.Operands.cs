@@ -4,7 +4,7 @@ public partial class ArithmeticEvaluator
 {
 	/// <summary>
 	/// The base of every operand. The To... members convert the held value, checked unless a kind
-	/// overrides them, and ToIntegerValue gives the value as the evaluation stack holds it.
+	/// overrides them, and ToStackValue gives the value as the evaluation stack holds it.
 	/// </summary>
 	private abstract class Operand
 	{
@@ -44,7 +44,7 @@ public partial class ArithmeticEvaluator
 			return this;
 		}
 
-		public abstract Frame ToIntegerValue();
+		public abstract StackValue ToStackValue();
 
 		public virtual sbyte ToSByte()
 		{
@@ -130,15 +130,15 @@ public partial class ArithmeticEvaluator
 	/// <summary>
 	/// A value already in the form the evaluation stack holds it.
 	/// </summary>
-	private abstract class Frame : Operand
+	private abstract class StackValue : Operand
 	{
-		public override Frame ToIntegerValue()
+		public override StackValue ToStackValue()
 		{
 			return this;
 		}
 	}
 
-	private sealed partial class DoubleValue : Frame
+	private sealed partial class DoubleValue : StackValue
 	{
 		private double doubleValue;
 
@@ -275,7 +275,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed class Int32Value : Frame
+	private sealed class Int32Value : StackValue
 	{
 		private int int32Value;
 
@@ -372,7 +372,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed class Int64Value : Frame
+	private sealed class Int64Value : StackValue
 	{
 		private long int64Value;
 
@@ -500,7 +500,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed class SingleValue : Frame
+	private sealed class SingleValue : StackValue
 	{
 		private float singleValue;
 
@@ -588,7 +588,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class StringValue : Frame
+	private sealed partial class StringValue : StackValue
 	{
 		private string stringValue;
 
@@ -668,7 +668,7 @@ public partial class ArithmeticEvaluator
 			int16Value = Convert.ToInt16(e);
 		}
 
-		public override Frame ToIntegerValue()
+		public override StackValue ToStackValue()
 		{
 			// Arithmetic on narrow integers is promoted to int, in the same way C# promotes short
 			// operands.
@@ -742,7 +742,7 @@ public partial class ArithmeticEvaluator
 			uint16Value = Convert.ToUInt16(e);
 		}
 
-		public override Frame ToIntegerValue()
+		public override StackValue ToStackValue()
 		{
 			return new Int32Value(ToInt32());
 		}
@@ -807,7 +807,7 @@ public partial class ArithmeticEvaluator
 			booleanValue = Convert.ToBoolean(e);
 		}
 
-		public override Frame ToIntegerValue()
+		public override StackValue ToStackValue()
 		{
 			return new Int32Value(ToInt32());
 		}
@@ -848,7 +848,7 @@ public partial class ArithmeticEvaluator
 			charValue = Convert.ToChar(e);
 		}
 
-		public override Frame ToIntegerValue()
+		public override StackValue ToStackValue()
 		{
 			return new Int32Value(ToInt32());
 		}
@@ -916,7 +916,7 @@ public partial class ArithmeticEvaluator
 			byteValue = Convert.ToByte(e);
 		}
 
-		public override Frame ToIntegerValue()
+		public override StackValue ToStackValue()
 		{
 			return new Int32Value(ToInt32());
 		}
@@ -981,7 +981,7 @@ public partial class ArithmeticEvaluator
 			sbyteValue = Convert.ToSByte(e);
 		}
 
-		public override Frame ToIntegerValue()
+		public override StackValue ToStackValue()
 		{
 			return new Int32Value(ToInt32());
 		}
@@ -1046,7 +1046,7 @@ public partial class ArithmeticEvaluator
 			uint32Value = Convert.ToUInt32(e);
 		}
 
-		public override Frame ToIntegerValue()
+		public override StackValue ToStackValue()
 		{
 			// Values above int.MaxValue wrap to negative under unchecked conversion. For example,
 			// 4294967295 becomes -1.
@@ -1113,7 +1113,7 @@ public partial class ArithmeticEvaluator
 			uint64Value = Convert.ToUInt64(e);
 		}
 
-		public override Frame ToIntegerValue()
+		public override StackValue ToStackValue()
 		{
 			// ulong is promoted to a 64-bit signed holder, so values above long.MaxValue wrap to
 			// negative under unchecked conversion.
@@ -1161,11 +1161,11 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed class ExceptionFrame : Frame
+	private sealed class ObjectValue : StackValue
 	{
 		private object objectValue;
 
-		public ExceptionFrame(object e)
+		public ObjectValue(object e)
 		{
 			objectValue = e;
 		}
@@ -1186,7 +1186,7 @@ public partial class ArithmeticEvaluator
 		/// </summary>
 		public override Operand Clone()
 		{
-			return new ExceptionFrame(objectValue);
+			return new ObjectValue(objectValue);
 		}
 
 		public override object GetValue()
@@ -1205,7 +1205,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class PointerValue : Frame
+	private sealed partial class PointerValue : StackValue
 	{
 		private object wrappedValue;
 
@@ -1361,7 +1361,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed partial class StructValue : Frame
+	private sealed partial class StructValue : StackValue
 	{
 		private object wrappedObject;
 
@@ -1397,7 +1397,7 @@ public partial class ArithmeticEvaluator
 		}
 	}
 
-	private sealed class ArrayHolder : Frame
+	private sealed class ArrayHolder : StackValue
 	{
 		private Array arrayValue;
 
@@ -1439,7 +1439,7 @@ public partial class ArithmeticEvaluator
 	/// <summary>
 	/// Subclasses report themselves as convertible regardless of what they wrap.
 	/// </summary>
-	private abstract class AssignableBase : Frame
+	private abstract class AssignableBase : StackValue
 	{
 		public override bool IsConvertible()
 		{

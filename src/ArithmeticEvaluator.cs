@@ -16,7 +16,7 @@ public partial class ArithmeticEvaluator
     /// </summary>
     public object Evaluate(OpCode opCode, params object[] values)
     {
-        Frame[] stack = Array.ConvertAll(values, ToFrame);
+        StackValue[] stack = Array.ConvertAll(values, Wrap);
         string name = opCode.Name;
         bool isChecked = name.Contains(".ovf");
         bool isUnsigned = name.EndsWith(".un");
@@ -169,7 +169,7 @@ public partial class ArithmeticEvaluator
     /// The one factory of operands: wraps a value by its runtime type and gives it as the
     /// evaluation stack holds it, so a narrow integer, bool or char becomes an int.
     /// </summary>
-    private static unsafe Frame ToFrame(object value)
+    private static unsafe StackValue Wrap(object value)
     {
         Operand operand = value switch
         {
@@ -193,9 +193,9 @@ public partial class ArithmeticEvaluator
             Enum enumValue => new EnumAccessor(enumValue),
             Array array => new ArrayHolder(array),
             ValueType => new StructValue(value),
-            _ => new ExceptionFrame(value),
+            _ => new ObjectValue(value),
         };
-        return operand.ToIntegerValue();
+        return operand.ToStackValue();
     }
 
     /// <summary>
@@ -203,7 +203,7 @@ public partial class ArithmeticEvaluator
     /// </summary>
     private static object Push(object result)
     {
-        return ToFrame(result).GetValue();
+        return Wrap(result).GetValue();
     }
 
     /// <summary>
