@@ -35,14 +35,14 @@ public partial class ArithmeticEvaluator
 
 		private int end;
 
-		private List<Instruction> descriptors;
+		private List<Instruction> instructions;
 
-		public int Primary()
+		public int GetStart()
 		{
 			return start;
 		}
 
-		public int Secondary()
+		public int GetEnd()
 		{
 			return end;
 		}
@@ -54,14 +54,14 @@ public partial class ArithmeticEvaluator
 			{
 				return 1;
 			}
-			int num = start.CompareTo(other.Primary());
-			if (num == 0)
+			int result = start.CompareTo(other.GetStart());
+			if (result == 0)
 			{
 				// Ties on start are broken with the operands swapped, so for equal starts the
 				// block with the larger end sorts first. Example: (5,20) orders before (5,10).
-				num = other.Secondary().CompareTo(end);
+				result = other.GetEnd().CompareTo(end);
 			}
-			return num;
+			return result;
 		}
 	}
 
