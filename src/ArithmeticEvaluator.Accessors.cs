@@ -317,9 +317,9 @@ public partial class ArithmeticEvaluator
 			return inner.ToUIntPtr();
 		}
 
-		public override object ChangeType(Type type, bool flag)
+		public override object ChangeType(Type type, bool isUnsigned)
 		{
-			return inner.ChangeType(type, flag);
+			return inner.ChangeType(type, isUnsigned);
 		}
 	}
 
@@ -437,9 +437,9 @@ public partial class ArithmeticEvaluator
 			return pointer;
 		}
 
-		public override object ChangeType(Type type, bool flag)
+		public override object ChangeType(Type type, bool isUnsigned)
 		{
-			return inner.ChangeType(type, flag);
+			return inner.ChangeType(type, isUnsigned);
 		}
 	}
 
@@ -599,9 +599,9 @@ public partial class ArithmeticEvaluator
 			return new UIntPtr(num);
 		}
 
-		public override object ChangeType(Type type, bool flag)
+		public override object ChangeType(Type type, bool isUnsigned)
 		{
-			return inner.ChangeType(type, flag);
+			return inner.ChangeType(type, isUnsigned);
 		}
 	}
 

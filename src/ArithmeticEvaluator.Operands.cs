@@ -19,7 +19,7 @@ public partial class ArithmeticEvaluator
 
 		public abstract object GetValue();
 
-		public abstract void SetValue(object e);
+		public abstract void SetValue(object value);
 
 		public virtual bool HasValue()
 		{
@@ -142,9 +142,9 @@ public partial class ArithmeticEvaluator
 	{
 		private double doubleValue;
 
-		public DoubleValue(double e)
+		public DoubleValue(double value)
 		{
-			doubleValue = e;
+			doubleValue = value;
 		}
 
 		public override Type GetUnderlyingType()
@@ -162,9 +162,9 @@ public partial class ArithmeticEvaluator
 			return doubleValue;
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
-			doubleValue = Convert.ToDouble(e);
+			doubleValue = Convert.ToDouble(value);
 		}
 
 		public override sbyte ToSByte()
@@ -279,9 +279,9 @@ public partial class ArithmeticEvaluator
 	{
 		private int int32Value;
 
-		public Int32Value(int e)
+		public Int32Value(int value)
 		{
-			int32Value = e;
+			int32Value = value;
 		}
 
 		public override Type GetUnderlyingType()
@@ -299,9 +299,9 @@ public partial class ArithmeticEvaluator
 			return int32Value;
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
-			int32Value = Convert.ToInt32(e);
+			int32Value = Convert.ToInt32(value);
 		}
 
 		/// <summary>
@@ -376,9 +376,9 @@ public partial class ArithmeticEvaluator
 	{
 		private long int64Value;
 
-		public Int64Value(long e)
+		public Int64Value(long value)
 		{
-			int64Value = e;
+			int64Value = value;
 		}
 
 		public override Type GetUnderlyingType()
@@ -396,9 +396,9 @@ public partial class ArithmeticEvaluator
 			return int64Value;
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
-			int64Value = Convert.ToInt64(e);
+			int64Value = Convert.ToInt64(value);
 		}
 
 		/// <summary>
@@ -504,9 +504,9 @@ public partial class ArithmeticEvaluator
 	{
 		private float singleValue;
 
-		public SingleValue(float e)
+		public SingleValue(float value)
 		{
-			singleValue = e;
+			singleValue = value;
 		}
 
 		public override Type GetUnderlyingType()
@@ -524,9 +524,9 @@ public partial class ArithmeticEvaluator
 			return singleValue;
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
-			singleValue = Convert.ToSingle(e);
+			singleValue = Convert.ToSingle(value);
 		}
 
 		public override sbyte ToSByte()
@@ -592,9 +592,9 @@ public partial class ArithmeticEvaluator
 	{
 		private string stringValue;
 
-		public StringValue(string e)
+		public StringValue(string value)
 		{
-			stringValue = e;
+			stringValue = value;
 		}
 
 		public override Type GetUnderlyingType()
@@ -621,11 +621,11 @@ public partial class ArithmeticEvaluator
 			return stringValue;
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
 			// Convert.ToString is used so that any value, not only a string, can be stored in its
 			// text form. null stays null, so HasValue can tell an unset string from an empty one.
-			stringValue = ((e == null) ? null : Convert.ToString(e));
+			stringValue = ((value == null) ? null : Convert.ToString(value));
 		}
 
 		public override bool HasValue()
@@ -643,9 +643,9 @@ public partial class ArithmeticEvaluator
 	{
 		private short int16Value;
 
-		public Int16Holder(short e)
+		public Int16Holder(short value)
 		{
-			int16Value = e;
+			int16Value = value;
 		}
 
 		public override Type GetUnderlyingType()
@@ -663,9 +663,9 @@ public partial class ArithmeticEvaluator
 			return int16Value;
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
-			int16Value = Convert.ToInt16(e);
+			int16Value = Convert.ToInt16(value);
 		}
 
 		public override StackValue ToStackValue()
@@ -717,9 +717,9 @@ public partial class ArithmeticEvaluator
 	{
 		private ushort uint16Value;
 
-		public UInt16Holder(ushort e)
+		public UInt16Holder(ushort value)
 		{
-			uint16Value = e;
+			uint16Value = value;
 		}
 
 		public override Type GetUnderlyingType()
@@ -737,9 +737,9 @@ public partial class ArithmeticEvaluator
 			return uint16Value;
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
-			uint16Value = Convert.ToUInt16(e);
+			uint16Value = Convert.ToUInt16(value);
 		}
 
 		public override StackValue ToStackValue()
@@ -782,9 +782,9 @@ public partial class ArithmeticEvaluator
 	{
 		private bool booleanValue;
 
-		public BoolValue(bool e)
+		public BoolValue(bool value)
 		{
-			booleanValue = e;
+			booleanValue = value;
 		}
 
 		public override Type GetUnderlyingType()
@@ -802,9 +802,9 @@ public partial class ArithmeticEvaluator
 			return booleanValue;
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
-			booleanValue = Convert.ToBoolean(e);
+			booleanValue = Convert.ToBoolean(value);
 		}
 
 		public override StackValue ToStackValue()
@@ -823,9 +823,9 @@ public partial class ArithmeticEvaluator
 	{
 		private char charValue;
 
-		public CharHolder(char e)
+		public CharHolder(char value)
 		{
-			charValue = e;
+			charValue = value;
 		}
 
 		public override Type GetUnderlyingType()
@@ -843,9 +843,9 @@ public partial class ArithmeticEvaluator
 			return charValue;
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
-			charValue = Convert.ToChar(e);
+			charValue = Convert.ToChar(value);
 		}
 
 		public override StackValue ToStackValue()
@@ -891,9 +891,9 @@ public partial class ArithmeticEvaluator
 	{
 		private byte byteValue;
 
-		public ByteHolder(byte e)
+		public ByteHolder(byte value)
 		{
-			byteValue = e;
+			byteValue = value;
 		}
 
 		public override Type GetUnderlyingType()
@@ -911,9 +911,9 @@ public partial class ArithmeticEvaluator
 			return byteValue;
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
-			byteValue = Convert.ToByte(e);
+			byteValue = Convert.ToByte(value);
 		}
 
 		public override StackValue ToStackValue()
@@ -956,9 +956,9 @@ public partial class ArithmeticEvaluator
 	{
 		private sbyte sbyteValue;
 
-		public SByteHolder(sbyte e)
+		public SByteHolder(sbyte value)
 		{
-			sbyteValue = e;
+			sbyteValue = value;
 		}
 
 		public override Type GetUnderlyingType()
@@ -976,9 +976,9 @@ public partial class ArithmeticEvaluator
 			return sbyteValue;
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
-			sbyteValue = Convert.ToSByte(e);
+			sbyteValue = Convert.ToSByte(value);
 		}
 
 		public override StackValue ToStackValue()
@@ -1021,9 +1021,9 @@ public partial class ArithmeticEvaluator
 	{
 		private uint uint32Value;
 
-		public UInt32Holder(uint e)
+		public UInt32Holder(uint value)
 		{
-			uint32Value = e;
+			uint32Value = value;
 		}
 
 		public override Type GetUnderlyingType()
@@ -1041,9 +1041,9 @@ public partial class ArithmeticEvaluator
 			return uint32Value;
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
-			uint32Value = Convert.ToUInt32(e);
+			uint32Value = Convert.ToUInt32(value);
 		}
 
 		public override StackValue ToStackValue()
@@ -1088,9 +1088,9 @@ public partial class ArithmeticEvaluator
 	{
 		private ulong uint64Value;
 
-		public UInt64Value(ulong e)
+		public UInt64Value(ulong value)
 		{
-			uint64Value = e;
+			uint64Value = value;
 		}
 
 		public override Type GetUnderlyingType()
@@ -1108,9 +1108,9 @@ public partial class ArithmeticEvaluator
 			return uint64Value;
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
-			uint64Value = Convert.ToUInt64(e);
+			uint64Value = Convert.ToUInt64(value);
 		}
 
 		public override StackValue ToStackValue()
@@ -1165,9 +1165,9 @@ public partial class ArithmeticEvaluator
 	{
 		private object objectValue;
 
-		public ObjectValue(object e)
+		public ObjectValue(object value)
 		{
-			objectValue = e;
+			objectValue = value;
 		}
 
 		public override Type GetUnderlyingType()
@@ -1194,9 +1194,9 @@ public partial class ArithmeticEvaluator
 			return objectValue;
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
-			objectValue = e;
+			objectValue = value;
 		}
 
 		public override bool HasValue()
@@ -1213,20 +1213,20 @@ public partial class ArithmeticEvaluator
 
 		private Operand innerValue;
 
-		public PointerValue(object e, Type i)
+		public PointerValue(object value, Type type)
 		{
-			storedType = i;
-			SetValue(e);
+			storedType = type;
+			SetValue(value);
 		}
 
-		private static unsafe Operand FromObject(object e)
+		private static unsafe Operand FromObject(object value)
 		{
 			IntPtr pointer;
-			if (e != null)
+			if (value != null)
 			{
 				// Pointer.Unbox only accepts a boxed System.Reflection.Pointer. A null value maps
 				// to IntPtr.Zero, so a null pointer converts to 0.
-				pointer = new IntPtr(System.Reflection.Pointer.Unbox(e));
+				pointer = new IntPtr(System.Reflection.Pointer.Unbox(value));
 			}
 			else
 			{
@@ -1280,10 +1280,10 @@ public partial class ArithmeticEvaluator
 		/// describe the same address. All ToXxx and ChangeType calls below read innerValue, which is
 		/// only set by this method.
 		/// </summary>
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
-			wrappedValue = e;
-			innerValue = FromObject(e);
+			wrappedValue = value;
+			innerValue = FromObject(value);
 		}
 
 		public override bool HasValue()
@@ -1355,9 +1355,9 @@ public partial class ArithmeticEvaluator
 		/// Conversion is delegated to the integer view, so the overflow rules of the Int32Value or
 		/// Int64Value holder apply, not those of the pointer.
 		/// </summary>
-		public override object ChangeType(Type e, bool i)
+		public override object ChangeType(Type type, bool isUnsigned)
 		{
-			return innerValue.ChangeType(e, i);
+			return innerValue.ChangeType(type, isUnsigned);
 		}
 	}
 
@@ -1365,9 +1365,9 @@ public partial class ArithmeticEvaluator
 	{
 		private object wrappedObject;
 
-		public StructValue(object e)
+		public StructValue(object value)
 		{
-			wrappedObject = e;
+			wrappedObject = value;
 		}
 
 		public override Type GetUnderlyingType()
@@ -1385,15 +1385,15 @@ public partial class ArithmeticEvaluator
 			return wrappedObject;
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
 			// Only boxed value types or null are accepted. Storing a reference type throws
 			// ArgumentException.
-			if (e != null && !(e is ValueType))
+			if (value != null && !(value is ValueType))
 			{
 				throw new ArgumentException();
 			}
-			wrappedObject = e;
+			wrappedObject = value;
 		}
 	}
 
@@ -1401,9 +1401,9 @@ public partial class ArithmeticEvaluator
 	{
 		private Array arrayValue;
 
-		public ArrayHolder(Array e)
+		public ArrayHolder(Array value)
 		{
-			arrayValue = e;
+			arrayValue = value;
 		}
 
 		public override Type GetUnderlyingType()
@@ -1423,11 +1423,11 @@ public partial class ArithmeticEvaluator
 			return arrayValue;
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
 			// The cast throws InvalidCastException for a non-array value. null is allowed and
 			// makes HasValue false.
-			arrayValue = (Array)e;
+			arrayValue = (Array)value;
 		}
 
 		public override bool HasValue()
@@ -1451,9 +1451,9 @@ public partial class ArithmeticEvaluator
 	{
 		private Operand innerValue;
 
-		public BoxedWrapper(Operand e)
+		public BoxedWrapper(Operand operand)
 		{
-			innerValue = e;
+			innerValue = operand;
 		}
 
 		public override Type GetUnderlyingType()
@@ -1473,9 +1473,9 @@ public partial class ArithmeticEvaluator
 			return innerValue.GetValue();
 		}
 
-		public override void SetValue(object e)
+		public override void SetValue(object value)
 		{
-			innerValue.SetValue(e);
+			innerValue.SetValue(value);
 		}
 
 		public override bool HasValue()
@@ -1492,10 +1492,10 @@ public partial class ArithmeticEvaluator
 
 		private Operand second;
 
-		public ChainAccessor(Operand e, Operand i)
+		public ChainAccessor(Operand firstAccessor, Operand secondAccessor)
 		{
-			first = e;
-			second = i;
+			first = firstAccessor;
+			second = secondAccessor;
 		}
 
 		public override Type GetUnderlyingType()
