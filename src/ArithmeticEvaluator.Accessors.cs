@@ -191,8 +191,7 @@ public partial class ArithmeticEvaluator
 		{
 			// Returns the native entry point of the method; its body may be compiled first to get
 			// it.
-			RuntimeMethodHandle methodHandle = method.MethodHandle;
-			return methodHandle.GetFunctionPointer();
+			return method.MethodHandle.GetFunctionPointer();
 		}
 	}
 
@@ -569,34 +568,33 @@ public partial class ArithmeticEvaluator
 
 		public override IntPtr ToIntPtr()
 		{
-			long num;
+			long value;
 			// The pointer is built from the integer width that matches the process, so 32-bit
 			// processes never pass a 64-bit value to the IntPtr constructor.
 			if (IntPtr.Size != 4)
 			{
-				num = ToInt64();
+				value = ToInt64();
 			}
 			else
 			{
-				num = ToInt32();
+				value = ToInt32();
 			}
-			return new IntPtr(num);
+			return new IntPtr(value);
 		}
 
 		public override UIntPtr ToUIntPtr()
 		{
-			ulong num;
-			if ((uint)IntPtr.Size != 4u)
+			ulong value;
+			if (IntPtr.Size != 4)
 			{
-				num = ToUInt64();
+				value = ToUInt64();
 			}
 			else
 			{
 				// Widened through uint so the high bits are zero rather than sign-extended.
-				uint num2 = ToUInt32();
-				num = num2;
+				value = ToUInt32();
 			}
-			return new UIntPtr(num);
+			return new UIntPtr(value);
 		}
 
 		public override object ChangeType(Type type, bool isUnsigned)
@@ -696,12 +694,9 @@ public partial class ArithmeticEvaluator
 				Marshal.WriteInt32(address, BitConverter.ToInt32(BitConverter.GetBytes(Convert.ToSingle(value)), 0));
 				return;
 			case TypeCode.Double:
-			{
-				double num = Convert.ToDouble(value);
 				// Same bit-copy approach for double: all 8 bytes are kept as they are.
-				Marshal.WriteInt64(address, BitConverter.ToInt64(BitConverter.GetBytes(num), 0));
+				Marshal.WriteInt64(address, BitConverter.ToInt64(BitConverter.GetBytes(Convert.ToDouble(value)), 0));
 				return;
-			}
 			}
 			// Types with no fixed raw width, such as strings or decimals, are rejected.
 			throw new ArgumentException();
@@ -776,19 +771,18 @@ public partial class ArithmeticEvaluator
 
 		public override UIntPtr ToUIntPtr()
 		{
-			long num;
-			if ((uint)IntPtr.Size != 4u)
+			long value;
+			if (IntPtr.Size != 4)
 			{
-				num = Marshal.ReadInt64(address);
+				value = Marshal.ReadInt64(address);
 			}
 			else
 			{
-				int num2 = Marshal.ReadInt32(address);
 				// The cast through uint zero-extends, so a 32-bit value with its top bit set stays
 				// positive.
-				num = (uint)num2;
+				value = (uint)Marshal.ReadInt32(address);
 			}
-			return new UIntPtr((ulong)num);
+			return new UIntPtr((ulong)value);
 		}
 	}
 }

@@ -405,8 +405,7 @@ public partial class ArithmeticEvaluator
                 {
                     float left = (isUnsigned ? leftOperand.ToUnsigned() : leftOperand).ToSingle();
                     float right = (isUnsigned ? rightOperand.ToUnsigned() : rightOperand).ToSingle();
-                    float product = left * right;
-                    return new SingleValue(product);
+                    return new SingleValue(left * right);
                 }
             case TypeCode.Double:
                 {
@@ -547,13 +546,11 @@ public partial class ArithmeticEvaluator
                 {
                     // The floating result depends only on the process bitness, not on the
                     // operands.
-                    float result = IntPtr.Size == 4 ? float.NaN : 0f;
-                    return new SingleValue(result);
+                    return new SingleValue(IntPtr.Size == 4 ? float.NaN : 0f);
                 }
             case TypeCode.Double:
                 {
-                    double result = IntPtr.Size == 4 ? double.NaN : 0d;
-                    return new DoubleValue(result);
+                    return new DoubleValue(IntPtr.Size == 4 ? double.NaN : 0d);
                 }
         }
         throw new InvalidOperationException();
