@@ -335,7 +335,7 @@ public partial class ArithmeticEvaluator
 
 		private static Operand WrapUIntPtr(UIntPtr value)
 		{
-			if (4 == IntPtr.Size)
+			if (IntPtr.Size == 4)
 			{
 				// The unsigned value is reinterpreted as signed, so values above int.MaxValue
 				// become negative. Example: 0xFFFFFFFF is stored as -1.
